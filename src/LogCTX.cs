@@ -72,7 +72,7 @@ namespace SACLogNET
         public static void enableLog(int on)
         {
             NativeMethods.etLogEnable(System.IntPtr.Zero, on);
-            logEnabled = (NativeMethods.etLogEnable(System.IntPtr.Zero, 1) == 1);
+            logEnabled = (NativeMethods.etLogEnable(System.IntPtr.Zero, on) == 1);
         }
 
         /// <summary>

@@ -55,11 +55,11 @@ int etLogLevel(void)
     return level && *level ? atoi(level) : -1;
 }
 
+/* Sets the enabled state and returns it, which the callers read as "enabled" when it is 1. */
 int etLogEnable(void *ctx, int on)
 {
-    int was = enabled;
     enabled = on;
-    return was;
+    return enabled;
 }
 
 void *etLogEnterFunction_PrepareEx(int level, const char *module, const char *function, char type)
