@@ -67,7 +67,7 @@ namespace SACLogNET
 
         public void EXIT()
         {
-            leaveFunc(null, (object[])null);
+            leaveFunc(null, null);
             Dispose();
         }
 

@@ -95,9 +95,8 @@ namespace SACLogNET
             {
                 LogCTX.logEnabled = false;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = ex.Message;
                 LogCTX.logEnabled = false;
             }
         }
@@ -195,7 +194,7 @@ namespace SACLogNET
                                     break;
                                 // An empty string yields a Zero pointer and size 0.
                                 case "System.String":
-                                    bufPtr = GetUTF8Unmanaged((string)valData, out count);
+                                    bufPtr = GetUTF8Unmanaged(valData, out count);
                                     NativeMethods.etLogBuffer(saclog_ctx, charName, type | log_CHARS, bufPtr, count);
                                     break;
                                 case "System.Byte[]":
@@ -206,7 +205,7 @@ namespace SACLogNET
                                 // Any other type, including Int16, bool and the "NULL"
                                 // placeholder, is sent as its ToString text.
                                 default:
-                                    bufPtr = GetUTF8Unmanaged((string)valData, out count);
+                                    bufPtr = GetUTF8Unmanaged(valData, out count);
                                     NativeMethods.etLogBuffer(saclog_ctx, charName, type | log_CHARS, bufPtr, count);
                                     break;
                             }
