@@ -107,20 +107,20 @@ namespace SACLogNET
         }
 
         /// <summary>
-        /// Adds a terminating '\0' for the native side, so "abc" becomes 4 chars. A null capture
+        /// Adds a terminating '\0' for the native side, so "abc" becomes 4 chars. A null text
         /// returns null.
         /// </summary>
-        private static char[] StringToCharArray(string capture)
+        private static char[] StringToCharArray(string text)
         {
             try
             {
-                char[] charName = new char[capture.Length + 1];
-                var temp = capture.ToCharArray();
-                temp.CopyTo(charName, 0);
+                char[] chars = new char[text.Length + 1];
+                var temp = text.ToCharArray();
+                temp.CopyTo(chars, 0);
                 //Add end of string char
-                charName[capture.Length] = '\0';
+                chars[text.Length] = '\0';
 
-                return charName;
+                return chars;
             }
             catch { }
             return null;
@@ -130,7 +130,7 @@ namespace SACLogNET
         /// param is read as name/value pairs. An odd last name, or a null value, is logged as the
         /// text "NULL". A null name throws and ends the loop, dropping the pairs after it.
         /// </summary>
-        private static void GenerateFormatStr(IntPtr saclog_ctx, params object[] param)
+        private static void LogNameValuePairs(IntPtr saclog_ctx, params object[] param)
         {
             try
             {
@@ -245,7 +245,7 @@ namespace SACLogNET
                 try
                 {
                     char[] captionSac = StringToCharArray(capture);
-                    GenerateFormatStr(saclog_ctx, param);
+                    LogNameValuePairs(saclog_ctx, param);
                     NativeMethods.etLogOutput_Execute(saclog_ctx, captionSac);
                 }
                 catch (EntryPointNotFoundException)
@@ -275,11 +275,11 @@ namespace SACLogNET
             try
             {
                 byte[] bData = Encoding.UTF8.GetBytes(sData);
-                IntPtr unmanagedAppId = Marshal.AllocHGlobal(bData.Length + 1);
-                Marshal.Copy(bData, 0, unmanagedAppId, bData.Length);
-                Marshal.WriteByte(unmanagedAppId, bData.Length, 0);
+                IntPtr unmanagedData = Marshal.AllocHGlobal(bData.Length + 1);
+                Marshal.Copy(bData, 0, unmanagedData, bData.Length);
+                Marshal.WriteByte(unmanagedData, bData.Length, 0);
                 size = bData.Length;
-                return unmanagedAppId;
+                return unmanagedData;
             }       
             catch { }
 
@@ -312,12 +312,12 @@ namespace SACLogNET
                     int threadID = System.Threading.Thread.CurrentThread.ManagedThreadId;
                     // Yields, for example, "Net::Open[MTID 7]". The bare module name is passed
                     // separately.
-                    char[] charName = StringToCharArray(this.saclog_moduleName + "::" + func + "[MTID " + threadID.ToString() + "]");
-                    char[] threadName = StringToCharArray(this.saclog_moduleName);
+                    char[] functionName = StringToCharArray(this.saclog_moduleName + "::" + func + "[MTID " + threadID.ToString() + "]");
+                    char[] moduleName = StringToCharArray(this.saclog_moduleName);
                     // Values are attached between Prepare and Execute so that they go with the
                     // enter record.
-                    ctx = NativeMethods.etLogEnterFunction_PrepareEx(level, threadName, charName, '\0');
-                    GenerateFormatStr(ctx, param);
+                    ctx = NativeMethods.etLogEnterFunction_PrepareEx(level, moduleName, functionName, '\0');
+                    LogNameValuePairs(ctx, param);
                     NativeMethods.etLogEnterFunction_Execute(ctx);
                 }
                 catch (EntryPointNotFoundException)
@@ -345,7 +345,7 @@ namespace SACLogNET
             {
                 try
                 {
-                    GenerateFormatStr(saclog_ctx, param);
+                    LogNameValuePairs(saclog_ctx, param);
                     ret = NativeMethods.etLogLeaveFunction_Execute(saclog_ctx, retVal);
                 }
                 catch (EntryPointNotFoundException)
